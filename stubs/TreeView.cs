@@ -428,6 +428,7 @@ namespace torneTec.Common.TreeView
             if (!this.SelectionChangeSet.Contains(value))
             {
                 this.SelectOnly(value);
+                this.SelectedNode = node;
             }
             this.dragPossible = e.Button == MouseButtons.Left;
         }
