@@ -129,7 +129,7 @@ namespace torneTec.EIF.GUI.TreeViewControl.Tests
         /// <summary>Calls a protected event method of a control (OnDragOver, OnLeave ...), as WinForms does.</summary>
         public static void Raise(Control control, string method, EventArgs e)
         {
-            typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null)
+            control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null)
                 .Invoke(control, new object[] { e });
         }
 

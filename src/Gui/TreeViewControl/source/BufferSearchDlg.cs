@@ -1133,7 +1133,6 @@ namespace torneTec.EIF.GUI.TreeViewControl
             // buttonSearch
             // 
             this.buttonSearch.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
-            this.buttonSearch.DialogResult = DialogResult.OK;
             this.buttonSearch.Location = new Point(198, 386);
             this.buttonSearch.Name = "buttonSearch";
             this.buttonSearch.Size = new Size(62, 25);
