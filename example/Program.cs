@@ -36,8 +36,8 @@ namespace torneTec.EIF.Example
             mainForm.Size = new Size(900, 600);
             SplitContainer split = new SplitContainer();
             split.Dock = DockStyle.Fill;
-            split.SplitterDistance = 440;
             mainForm.Controls.Add(split);
+            split.SplitterDistance = mainForm.ClientSize.Width / 2;
             Dictionary<string, CustomTabCtrl> tabControls = new Dictionary<string, CustomTabCtrl>();
             tabControls["left"] = new CustomTabCtrl();
             tabControls["right"] = new CustomTabCtrl();

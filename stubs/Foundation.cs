@@ -69,11 +69,6 @@ namespace torneTec.Common.Foundation.FundamentalTypes
         {
             return this.value;
         }
-
-        public override string ToString()
-        {
-            return this.IsUnknown ? "Unknown" : this.IsTrue ? "True" : "False";
-        }
     }
 }
 

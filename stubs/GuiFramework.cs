@@ -86,11 +86,6 @@ namespace torneTec.Common.Foundation.BasicDataStructures.SimpleInterpreter
 
         public Functor<XmlNode, object> CommandFunctor { get; set; }
 
-        public IEnumerable<string> Documentation
-        {
-            get { return this.documentation; }
-        }
-
         public void AddRole<T>(string role, string text)
         {
             this.Document("Role", role, typeof(T), text);
