@@ -39,6 +39,7 @@ namespace torneTec.Common.TreeView
         private readonly IDataAccessor<string> datEntityTypeName;
         private readonly IDataAccessor<bool> datIsDeleted;
         private readonly Dictionary<T, List<TreeNode>> nodesOfValue = new Dictionary<T, List<TreeNode>>();
+        private readonly Dictionary<string, string> groupTexts = new Dictionary<string, string>();
         private VoidFunctor<object, ViewControllerEventArgs> dragOverFunctor;
         private VoidFunctor<object, ViewControllerEventArgs> dragDropFunctor;
         private Point mouseDownLocation;
@@ -55,6 +56,13 @@ namespace torneTec.Common.TreeView
             this.datName = access.DataAspect.GetDataAccessor<string>("Name");
             this.datEntityTypeName = access.DataAspect.GetDataAccessor<string>("EntityTypeName");
             this.datIsDeleted = access.DataAspect.GetDataAccessor<bool>("IsDeleted");
+            foreach (XmlElement group in this.Sections("Group"))
+            {
+                if (!this.groupTexts.ContainsKey(group.GetAttribute("Key")))
+                {
+                    this.groupTexts.Add(group.GetAttribute("Key"), group.GetAttribute("Text"));
+                }
+            }
 
             this.HideSelection = false;
             this.AllowDrop = true;
@@ -273,9 +281,9 @@ namespace torneTec.Common.TreeView
 
                 Group<object> group = new Group<object>(run);
                 string key = this.groupKeyBuilder == null ? null : this.groupKeyBuilder(group);
-                string text = this.Sections("Group").Where(g => g.GetAttribute("Key") == key).Select(g => g.GetAttribute("Text")).FirstOrDefault();
+                string text;
                 TreeNodeCollection target = nodes;
-                if (key != null && text != null)
+                if (key != null && this.groupTexts.TryGetValue(key, out text))
                 {
                     TreeNode groupNode = new TreeNode(text);
                     this.Register(groupNode, group);
