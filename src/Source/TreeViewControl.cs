@@ -1204,6 +1204,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
                     occurrences = bSearchDlg.occurrences;
                     restartSearch = true;
                 }
+                bSearchDlg.Dispose();
 
                 openSearchDlg = false;
                 // refresh titlebar

@@ -142,6 +142,41 @@ namespace torneTec.EIF.GUI.TreeViewControl.Tests
                 });
         }
 
+        [Fact]
+        public void PastedSearchTextKeepsItsCaseWhenCaseSensitiveAndItsOtherCharactersAreMatchedAsThemselves()
+        {
+            Host.Run(host =>
+                {
+                    bool pastedOnce = false;
+                    string pasted = null;
+                    List<string> rows = null;
+                    Host.WhenOpen<BufferSearchDlg>(d =>
+                        {
+                            if (!Ready(d))
+                            {
+                                return false;
+                            }
+                            TextBox box = Host.Descendants(d).OfType<TextBox>().Single();
+                            if (!pastedOnce)
+                            {
+                                pastedOnce = true;
+                                Clipboard.SetText("thr");
+                                Host.Raise(Grid(d), "OnKeyDown", new KeyEventArgs(Keys.V | Keys.Control));
+                                pasted = box.Text;
+                                // the text box's own context menu pastes without the dialog's cleaning
+                                box.Text = "THR(";
+                                Host.Raise(box, "OnKeyPress", new KeyPressEventArgs('O'));
+                                return false;
+                            }
+                            rows = Rows(d);
+                            return rows.Count == 1 && Host.Click(d, "Cancel");
+                        });
+                    Open(host, "", true).ShowDialog(host.MainForm);
+                    Assert.Equal("thr", pasted);
+                    Assert.Equal(new[] { "No match found!: " }, rows);
+                });
+        }
+
         private static void Type(TreeView<IObjectBase> tree, string text)
         {
             foreach (char c in text)
@@ -155,9 +190,9 @@ namespace torneTec.EIF.GUI.TreeViewControl.Tests
             tree.ViewControllerKey.KeyDown(tree, new ViewControllerEventArgs(new KeyEventArgs(key)));
         }
 
-        private static BufferSearchDlg Open(Host host, string buffer)
+        private static BufferSearchDlg Open(Host host, string buffer, bool caseSensitive = false)
         {
-            BufferSearchDlg dialog = new BufferSearchDlg(host.Access, buffer, false);
+            BufferSearchDlg dialog = new BufferSearchDlg(host.Access, buffer, caseSensitive);
             dialog.tv = host.Configuration;
             dialog.tf = host.Configuration.CompleteTreeNodesForest<object>();
             return dialog;

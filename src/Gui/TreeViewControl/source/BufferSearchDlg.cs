@@ -146,7 +146,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
             this.colSymbolName.MinimumWidth = 50;
             this.colSymbolName.Name = "colSymbolName";
             this.colSymbolName.ReadOnly = true;
-            this.colSymbolStatus.SortMode = DataGridViewColumnSortMode.Programmatic;
+            this.colSymbolName.SortMode = DataGridViewColumnSortMode.Programmatic;
             this.colSymbolName.Width = 300;
 
             this.colSymbolStatus.HeaderText = "Status";
@@ -176,22 +176,24 @@ namespace torneTec.EIF.GUI.TreeViewControl
                 "torneTec_EIF_Cfg_StatusTodSPACE_EIF_ConfigurationEntitiesOrig", new object[] { handle });
             relObjVisible = access.DataAspect.GetRelationAccessor("torneTec_EIF_GUIHandler_Objects_Visible", new object[] { handle });
 
-            timer = new System.Windows.Forms.Timer();
+            timer = new System.Windows.Forms.Timer(this.components);
             timer.Interval = 1000; // set up the timer to 1 sec timeout
             timer.Tick += new EventHandler(timer_Tick);
 
             timerSymbolsUsed = new Timer();
             timerSymbolsUsed.Interval = 10; // set up the timer to 10 ms timeout
             timerSymbolsUsed.Elapsed += new ElapsedEventHandler(timerSymbolsUsed_Elapsed);
+            this.components.Add(timerSymbolsUsed);
 
             timerGridViewUpdate = new Timer();
             timerGridViewUpdate.Interval = 300; // set up the timer to 300 ms timeout
             timerGridViewUpdate.Elapsed += new ElapsedEventHandler(timerGridViewUpdate_Elapsed);
+            this.components.Add(timerGridViewUpdate);
 
             buttonSearch.Enabled = false;
             buttonCancel.Enabled = false;
 
-            this.toolTips = new ToolTip();
+            this.toolTips = new ToolTip(this.components);
             this.toolTips.AutoPopDelay = 4000;
             this.toolTips.InitialDelay = 500;
             this.toolTips.ReshowDelay = 500;
@@ -420,9 +422,12 @@ namespace torneTec.EIF.GUI.TreeViewControl
                     if (cacheUsedSymbols.TryGetValue(obj, out symbols))
                     {
                         List<IObjectBase> symbol;
-                        if (symbols.TryGetValue(name, out symbol))
+                        lock (symbols)
                         {
-                            return true;
+                            if (symbols.TryGetValue(name, out symbol))
+                            {
+                                return true;
+                            }
                         }
                     }
                 }
@@ -455,10 +460,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
 
             Regex reguEx;
             string filter;
-            filter = searchString.Replace(".", "\\.");
-            filter = filter.Replace("*", ".*");
-            filter = filter.Replace("[", "\\[");
-            filter = "^" + filter.Replace("]", "\\]");
+            filter = "^" + Regex.Escape(searchString).Replace("\\*", ".*");
             
             if (searchCaseSensitive ?? false)
             {
@@ -882,7 +884,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
         {
             Regex reguEx = new Regex(@"[^\w\[\]\.\*]+", RegexOptions.Compiled);
             string cleaned = reguEx.Replace(str, "");
-            return cleaned.ToUpper();
+            return cleaned;
         }
 
         /// <summary>
