@@ -9,7 +9,7 @@ using Xunit;
 namespace torneTec.EIF.GUI.TreeViewControl.Tests
 {
     /// <summary>
-    /// J1 (configure the control) and J2 (load the view).
+    /// Configuring the control and loading its view.
     /// </summary>
     public class ConfigurationTests
     {

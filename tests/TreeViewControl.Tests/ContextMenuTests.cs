@@ -10,7 +10,7 @@ using Xunit;
 namespace torneTec.EIF.GUI.TreeViewControl.Tests
 {
     /// <summary>
-    /// J5 (delete), J7 (insert service calls) and J8 (add library objects to the configuration),
+    /// Delete, insert service calls and add library objects to the configuration,
     /// through the context menus that the view files build from the registered commands.
     /// </summary>
     public class ContextMenuTests

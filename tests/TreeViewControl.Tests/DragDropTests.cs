@@ -8,7 +8,7 @@ using Xunit;
 namespace torneTec.EIF.GUI.TreeViewControl.Tests
 {
     /// <summary>
-    /// J6 (drag and drop in the configuration view) and the drop positions that ExtractDropOnInfo
+    /// Drag and drop in the configuration view, and the drop positions that ExtractDropOnInfo
     /// and GetRealParentOfGroup work out.
     /// </summary>
     public class DragDropTests

@@ -22,7 +22,7 @@ namespace torneTec.EIF.GUI.TreeViewControl.Tests
 {
     /// <summary>
     /// The example's main window on the sample model, on one UI thread, with helpers that find nodes,
-    /// pump messages, raise the events that the tree gets and answer the dialogs that a job opens.
+    /// pump messages, raise the events that the tree gets and answer the dialogs that a test opens.
     /// </summary>
     internal sealed class Host : IDisposable
     {

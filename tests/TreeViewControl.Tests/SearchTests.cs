@@ -12,7 +12,7 @@ using Xunit;
 namespace torneTec.EIF.GUI.TreeViewControl.Tests
 {
     /// <summary>
-    /// J3 (buffered search in the tree) and J4 (the symbol search dialog), and the rules they rest on.
+    /// The buffered search in the tree and the symbol search dialog, and the rules they rest on.
     /// </summary>
     public class SearchTests
     {
