@@ -163,9 +163,9 @@ namespace torneTec.EIF.GUI.TreeViewControl
             Object oGuiConfiguration = Object.CreateObject<Object>("torneTec.EIF.GuiConfiguration");
             
             // get messages and waiting interface
-            Object apprRoot = Object.CreateObject<Object>("torneTec.EIF.ApplRoot");
-            this.IFMsg = Object.GetInterface<IFMessages>(apprRoot);
-            this.IFWait = Object.GetInterface<IFMessagesProgress>(apprRoot);
+            Object applRoot = Object.CreateObject<Object>("torneTec.EIF.ApplRoot");
+            this.IFMsg = Object.GetInterface<IFMessages>(applRoot);
+            this.IFWait = Object.GetInterface<IFMessagesProgress>(applRoot);
 
             this.ifGUILib = Object.GetInterface<IFGUILibrary>(oGuiConfiguration);
             ifGUILib.SetFilters(this.filterList);
@@ -309,7 +309,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
             res.AddRole<Functor<object, ViewControllerEventArgs, IDropOnDescription<T>>>("RelevantElementFunctor", "Use role 'DropOnDescriptionFunctor' instead");
             res.AddRole<Functor<object, ViewControllerEventArgs, IDropOnDescription<T>>>("DropOnDescriptionFunctor", "Functor to calculate IDropOnDescription instance");
             res.AddRole<Functor<IDropOnDescription<T>, IReadSet<T>, bool>>("EffectFunctor", "Functor called for the effect specified by attribute 'Effect'");
-            res.SetReturn<VoidFunctor<object, ViewControllerEventArgs>>("Functor that determines IDropOnDescription dOD and then calls the adequate functors for the effect in dOD"); ; ;
+            res.SetReturn<VoidFunctor<object, ViewControllerEventArgs>>("Functor that determines IDropOnDescription dOD and then calls the adequate functors for the effect in dOD");
             res.AddIndex("DragDrop", "DragDropEffect", "Drag over", "IDropOnDescription");
 
             res.CommandFunctor = node =>
@@ -328,11 +328,11 @@ namespace torneTec.EIF.GUI.TreeViewControl
                     {
                         case "RelevantElementFunctor":
                         case "DropOnDescriptionFunctor":
-                            dropOnDescFunctor = torneTec.Common.Foundation.GUIDataStructures.ViewController.DragDropFunctors.GetAsDropOnDescriptionFunctor<T>(obj);
+                            dropOnDescFunctor = DragDropFunctors.GetAsDropOnDescriptionFunctor<T>(obj);
                             break;
                         default:
                             DragDropEffects effect;
-                            if (!torneTec.Common.Foundation.GUIDataStructures.ViewController.DragDropFunctors.TryGetDragDropEffect(sI, child, out effect))
+                            if (!DragDropFunctors.TryGetDragDropEffect(sI, child, out effect))
                             {
                                 break;
                             }
@@ -355,7 +355,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
                     }
                     eventArgs.Effect = System.Windows.Forms.DragDropEffects.None;
 
-                    DragDropEffects effects = torneTec.Common.Foundation.GUIDataStructures.ViewController.DragDropFunctors.UserWantedDropEffect(sender, eA);
+                    DragDropEffects effects = DragDropFunctors.UserWantedDropEffect(sender, eA);
 
                     Functor<IDropOnDescription<T>, IReadSet<T>, bool> canDropF = resultOD[effects];
                     if (canDropF == null)
@@ -394,104 +394,64 @@ namespace torneTec.EIF.GUI.TreeViewControl
             if (obj == null)
             { return null; }
 
-
-
-
             Functor<IDropOnDescription<T>, IReadSet<T>, bool> result = obj as Functor<IDropOnDescription<T>, IReadSet<T>, bool>;
             if (result != null)
                 return result;
 
-            Functor<IDropOnDescription<T>, IReadSet<T>, bool> ch = null;
-
-            Functor<T, T, IReadSet<T>, bool> func = obj as Functor<T, T, IReadSet<T>, bool>;
-            if (func != null)
+            Functor<T, T, IReadSet<T>, bool> parentFollowerFunc = obj as Functor<T, T, IReadSet<T>, bool>;
+            if (parentFollowerFunc != null)
             {
-                if (ch == null)
+                return delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
                 {
-                    ch = delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
-                    {
-                        T parentValue;
-                        T followerValue;
-                        bool res = true;
+                    T parentValue;
+                    T followerValue;
+                    bool res = true;
 
-                        foreach (T t in rS)
+                    foreach (T t in rS)
+                    {
+                        if (this.ExtractDropOnInfo(dOD, t, out parentValue, out followerValue))
                         {
-                            if (this.ExtractDropOnInfo(dOD, t, out parentValue, out followerValue))
-                            {
-                                Set<T> single = new Set<T>();
-                                single.Add(t);
-                                res &= func(parentValue, followerValue, single);
-                            }
-                            else
-                            {
-                                res = false;
-                            }
+                            Set<T> single = new Set<T>();
+                            single.Add(t);
+                            res &= parentFollowerFunc(parentValue, followerValue, single);
                         }
-
-                        return res;
-                    };
-                }
-                return ch;
-            }
-
-            Functor<IDropOnDescription<T>, IReadSet<T>, bool> ch1 = null;
-            {
-                Functor<T, IReadSet<T>, bool> lfunc = obj as Functor<T, IReadSet<T>, bool>;
-                if (lfunc != null)
-                {
-                    if (ch1 == null)
-                    {
-                        ch1 = delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
+                        else
                         {
-                            T tvalue;
-                            dOD.HasDropOn(out tvalue);
-                            return lfunc(tvalue, rS);
-                        };
+                            res = false;
+                        }
                     }
-                    return ch1;
-                }
+
+                    return res;
+                };
             }
 
-
-            Functor<IDropOnDescription<T>, IReadSet<T>, bool> ch2 = null;
+            Functor<T, IReadSet<T>, bool> dropOnFunc = obj as Functor<T, IReadSet<T>, bool>;
+            if (dropOnFunc != null)
             {
-                Functor<IReadSet<T>, bool> lfunc = obj as Functor<IReadSet<T>, bool>;
-                if (lfunc != null)
+                return delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
                 {
-                    if (ch2 == null)
-                    {
-                        ch2 = delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
-                        {
-                            T tvalue;
-                            dOD.HasDropOn(out tvalue);
-
-                            return lfunc(rS);
-                        };
-                    }
-                    return ch2;
-                }
+                    T dropOnValue;
+                    dOD.HasDropOn(out dropOnValue);
+                    return dropOnFunc(dropOnValue, rS);
+                };
             }
 
-
-            Functor<IDropOnDescription<T>, IReadSet<T>, bool> ch3 = null;
-
-
-            Functor<IEnumerable<T>, bool> thost = obj as Functor<IEnumerable<T>, bool>;
-            if (thost != null)
+            Functor<IReadSet<T>, bool> setFunc = obj as Functor<IReadSet<T>, bool>;
+            if (setFunc != null)
             {
-                if (ch3 == null)
+                return delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
                 {
-                    ch3 = delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
-                    {
-                        T tvalue;
+                    return setFunc(rS);
+                };
+            }
 
-                        dOD.HasDropOn(out tvalue);
-
-                        return thost(rS);
-                    };
-                }
-
-                return ch3;
+            Functor<IEnumerable<T>, bool> enumerableFunc = obj as Functor<IEnumerable<T>, bool>;
+            if (enumerableFunc != null)
+            {
+                return delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
+                {
+                    return enumerableFunc(rS);
+                };
             }
 
             if (obj.GetType() == typeof(bool))
@@ -659,7 +619,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
             res.AddRole<Functor<object, ViewControllerEventArgs, IDropOnDescription<T>>>("DropOnDescriptionFunctor", "Functor to calculate IDropOnDescription instance");
 
             res.AddRole<VoidFunctor<IDropOnDescription<T>, IReadSet<T>>>("EffectFunctor", "Functor called for the effect specified by attribute 'Effect'");
-            res.SetReturn<VoidFunctor<object, ViewControllerEventArgs>>("Functor that determines IDropOnDescription dOD and then calls the adequate functors for the effect in dOD"); ; ;
+            res.SetReturn<VoidFunctor<object, ViewControllerEventArgs>>("Functor that determines IDropOnDescription dOD and then calls the adequate functors for the effect in dOD");
             res.AddIndex("DragDrop", "DragDropEffect", "Drop on", "IDropOnDescription");
 
             res.CommandFunctor = node =>
@@ -680,11 +640,11 @@ namespace torneTec.EIF.GUI.TreeViewControl
                     {
                         case "RelevantElementFunctor":
                         case "DropOnDescriptionFunctor":
-                            dropOnDescFunctor = torneTec.Common.Foundation.GUIDataStructures.ViewController.DragDropFunctors.GetAsDropOnDescriptionFunctor<T>(obj);
+                            dropOnDescFunctor = DragDropFunctors.GetAsDropOnDescriptionFunctor<T>(obj);
                             break;
                         default:
                             DragDropEffects effect;
-                            if (!torneTec.Common.Foundation.GUIDataStructures.ViewController.DragDropFunctors.TryGetDragDropEffect(sI, child, out effect))
+                            if (!DragDropFunctors.TryGetDragDropEffect(sI, child, out effect))
                             {
                                 break;
                             }
@@ -742,84 +702,58 @@ namespace torneTec.EIF.GUI.TreeViewControl
             if (result != null)
                 return result;
 
-            VoidFunctor<IDropOnDescription<T>, IReadSet<T>> ch = null;
-
-            VoidFunctor<T, T, IReadSet<T>> func = obj as VoidFunctor<T, T, IReadSet<T>>;
-            if (func != null)
+            VoidFunctor<T, T, IReadSet<T>> parentFollowerFunc = obj as VoidFunctor<T, T, IReadSet<T>>;
+            if (parentFollowerFunc != null)
             {
-                if (ch == null)
+                return delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
                 {
-                    ch = delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
+                    T parentValue = default(T);
+                    T followerValue = default(T);
+                    bool allExtracted = true;
+
+                    foreach (T t in rS)
                     {
-                        T parentValue = default(T);
-                        T followerValue = default(T);
-                        bool result1 = true;
-
-
-                        foreach (T t in rS)
+                        if (!this.ExtractDropOnInfo(dOD, t,
+                                                    out parentValue, out followerValue))
                         {
-                            if (!this.ExtractDropOnInfo(dOD, t,
-                                                        out parentValue, out followerValue))
-                            {
-                                result1 = false;
-                            }
+                            allExtracted = false;
                         }
+                    }
 
-                        if (result1)
-                        {
-                            func(parentValue, followerValue, rS);
-                        }
-                    };
-                }
-                return ch;
+                    if (allExtracted)
+                    {
+                        parentFollowerFunc(parentValue, followerValue, rS);
+                    }
+                };
             }
 
-            VoidFunctor<IDropOnDescription<T>, IReadSet<T>> ch1 = null;
-
-            VoidFunctor<T, IReadSet<T>> lfunc = obj as VoidFunctor<T, IReadSet<T>>;
-            if (lfunc != null)
+            VoidFunctor<T, IReadSet<T>> dropOnFunc = obj as VoidFunctor<T, IReadSet<T>>;
+            if (dropOnFunc != null)
             {
-                if (ch1 == null)
+                return delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
                 {
-                    ch1 = delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
-                    {
-                        T tvalue;
-                        dOD.HasDropOn(out tvalue);
-                        lfunc(tvalue, rS);
-                    };
-                }
-                return ch1;
+                    T dropOnValue;
+                    dOD.HasDropOn(out dropOnValue);
+                    dropOnFunc(dropOnValue, rS);
+                };
             }
 
-            VoidFunctor<IDropOnDescription<T>, IReadSet<T>> ch2 = null;
-
-            VoidFunctor<IReadSet<T>> lfunc1 = obj as VoidFunctor<IReadSet<T>>;
-            if (lfunc1 != null)
+            VoidFunctor<IReadSet<T>> setFunc = obj as VoidFunctor<IReadSet<T>>;
+            if (setFunc != null)
             {
-                if (ch2 == null)
+                return delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
                 {
-                    ch2 = delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
-                    {
-                        lfunc1(rS);
-                    };
-                }
-                return ch2;
+                    setFunc(rS);
+                };
             }
 
-            VoidFunctor<IDropOnDescription<T>, IReadSet<T>> ch3 = null;
-
-            VoidFunctor<IEnumerable<T>> thost = obj as VoidFunctor<IEnumerable<T>>;
-            if (thost != null)
+            VoidFunctor<IEnumerable<T>> enumerableFunc = obj as VoidFunctor<IEnumerable<T>>;
+            if (enumerableFunc != null)
             {
-                if (ch3 == null)
+                return delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
                 {
-                    ch3 = delegate(IDropOnDescription<T> dOD, IReadSet<T> rS)
-                    {
-                        thost(rS);
-                    };
-                }
-
-                return ch3;
+                    enumerableFunc(rS);
+                };
             }
 
             return null;
@@ -843,9 +777,9 @@ namespace torneTec.EIF.GUI.TreeViewControl
                     using (TransactionHelper.CreateReadTransaction(access))
                     {
                         // Go through all the selected paths
-                        foreach (IEnumerable<IObjectBase> numerable in selectedNodes)
+                        foreach (IEnumerable<IObjectBase> path in selectedNodes)
                         {
-                            List<IObjectBase> nodeList = numerable.ToList();
+                            List<IObjectBase> nodeList = path.ToList();
                             if (nodeList.Count > 0)
                             {
                                 IObjectBase currentObject = nodeList[0];
@@ -895,9 +829,9 @@ namespace torneTec.EIF.GUI.TreeViewControl
                                // Go through all the selected paths
                                string progressName = "Entity.Delete:";
                                int prgHandle = IFWait.GetProgressHandle(progressName, 0);
-                               foreach (IEnumerable<IObjectBase> numerable in selectedNodes)
+                               foreach (IEnumerable<IObjectBase> path in selectedNodes)
                                {
-                                   List<IObjectBase> nodeList = numerable.ToList();
+                                   List<IObjectBase> nodeList = path.ToList();
                                    if (nodeList.Count > 0)
                                    {
                                        IObjectBase currentObject = nodeList[0];
