@@ -48,7 +48,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
         private IRelationAccessor relStatusToOrigCfgEnt;
         private IRelationAccessor relObjVisible;
         private IDataAccessor<string> datName;
-        private IDataAccessor<bool> isAddOnCode;
+        private IDataAccessor<bool> datIsAddOnCode;
         private IDataAccessor<uint> datFlags;
 
         private List<IObjectBase> symbolsCache;
@@ -164,17 +164,17 @@ namespace torneTec.EIF.GUI.TreeViewControl
             handle.Add(typeof(Access), access);
             symbolsCache = new List<IObjectBase>();
             datName = access.DataAspect.GetDataAccessor<string>("Name");
-            isAddOnCode = access.DataAspect.GetDataAccessor<bool>("IsAddOnCode");
+            datIsAddOnCode = access.DataAspect.GetDataAccessor<bool>("IsAddOnCode");
             datFlags = access.DataAspect.GetDataAccessor<uint>("Flags");
-            relApplication = access.DataAspect.GetRelationAccessor("torneTec_EIF_Application", new object[] { handle });
-            relAddressableInverse = access.DataAspect.GetRelationAccessor("torneTec_EIF_AddressableInverse", new object[] { handle });
-            relSWModule = access.DataAspect.GetRelationAccessor("torneTec_EIF_SWModule", new object[] { handle });
-            relSymbol = access.DataAspect.GetRelationAccessor("torneTec_EIF_Symbol", new object[] { handle });
+            relApplication = access.DataAspect.GetRelationAccessor("torneTec_EIF_Application", handle);
+            relAddressableInverse = access.DataAspect.GetRelationAccessor("torneTec_EIF_AddressableInverse", handle);
+            relSWModule = access.DataAspect.GetRelationAccessor("torneTec_EIF_SWModule", handle);
+            relSymbol = access.DataAspect.GetRelationAccessor("torneTec_EIF_Symbol", handle);
             relCfgEntToStatus = access.DataAspect.GetRelationAccessor(
-                "torneTec_EIF_ConfigurationEntitiesTodSPACE_EIF_Cfg_Status", new object[] { handle });
+                "torneTec_EIF_ConfigurationEntitiesTodSPACE_EIF_Cfg_Status", handle);
             relStatusToOrigCfgEnt = access.DataAspect.GetRelationAccessor(
-                "torneTec_EIF_Cfg_StatusTodSPACE_EIF_ConfigurationEntitiesOrig", new object[] { handle });
-            relObjVisible = access.DataAspect.GetRelationAccessor("torneTec_EIF_GUIHandler_Objects_Visible", new object[] { handle });
+                "torneTec_EIF_Cfg_StatusTodSPACE_EIF_ConfigurationEntitiesOrig", handle);
+            relObjVisible = access.DataAspect.GetRelationAccessor("torneTec_EIF_GUIHandler_Objects_Visible", handle);
 
             timer = new System.Windows.Forms.Timer(this.components);
             timer.Interval = 1000; // set up the timer to 1 sec timeout
@@ -325,7 +325,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
                     foreach (IObjectBase appModule in appModules)
                     {
                         var obj = appModule;
-                        if (!isAddOnCode.GetValue(appModule))
+                        if (!datIsAddOnCode.GetValue(appModule))
                         {
                             var cfgEntStat = relCfgEntToStatus.Children(appModule).FirstOrDefault();
                             if (cfgEntStat != null)
@@ -458,17 +458,17 @@ namespace torneTec.EIF.GUI.TreeViewControl
             Application.UseWaitCursor = true;
             Cursor = Cursors.WaitCursor;
 
-            Regex reguEx;
+            Regex regex;
             string filter;
             filter = "^" + Regex.Escape(searchString).Replace("\\*", ".*");
             
             if (searchCaseSensitive ?? false)
             {
-                reguEx = new Regex(filter, RegexOptions.Compiled);
+                regex = new Regex(filter, RegexOptions.Compiled);
             }
             else
             {
-                reguEx = new Regex(filter, RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                regex = new Regex(filter, RegexOptions.IgnoreCase | RegexOptions.Compiled);
             }
 
             IAccessTransaction ta = access.TransactionAspect.StartReadTransaction();
@@ -479,7 +479,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
                 foreach (IObjectBase obj in symbolsCache)
                 {
                     string symbolName = datName.GetValue(obj);
-                    if (reguEx.IsMatch(symbolName))
+                    if (regex.IsMatch(symbolName))
                     {
                         DataGridRowCellsValues cellsValues = new DataGridRowCellsValues(symbolName,
                                                                                         DataGridRowCellsValues.SymbolStatusTypeEnum.none);
@@ -613,10 +613,10 @@ namespace torneTec.EIF.GUI.TreeViewControl
         /// <param name="e">The event arguments.</param>
         private void dataGridViewSymbols_KeyPress(object sender, KeyPressEventArgs e)
         {
-            Regex reguEx = new Regex(@"[\w\[\]\.\*]+", RegexOptions.Compiled);
+            Regex regex = new Regex(@"[\w\[\]\.\*]+", RegexOptions.Compiled);
             string tmp = "";
             tmp = tmp + e.KeyChar; //cast to  string
-            if (reguEx.IsMatch(tmp))
+            if (regex.IsMatch(tmp))
             {
                 if (!searchCaseSensitive ?? true)
                 {
@@ -820,10 +820,10 @@ namespace torneTec.EIF.GUI.TreeViewControl
             }
             else
             {
-                Regex reguEx = new Regex(@"[\w\[\]\.\*]+", RegexOptions.Compiled);
+                Regex regex = new Regex(@"[\w\[\]\.\*]+", RegexOptions.Compiled);
                 string tmp = "";
                 tmp = tmp + e.KeyChar; //cast to  string
-                if (!reguEx.IsMatch(tmp))
+                if (!regex.IsMatch(tmp))
                 {
                     if (char.IsSymbol(tmp[0]))
                     {
@@ -856,11 +856,11 @@ namespace torneTec.EIF.GUI.TreeViewControl
         /// <summary>
         /// Restart update timer.
         /// </summary>
-        /// <param name="updateTexBox">The condition to update the text box component.</param>
-        private void RestartTimer(bool? updateTexBox)
+        /// <param name="updateTextBox">The condition to update the text box component.</param>
+        private void RestartTimer(bool? updateTextBox)
         {
             timer.Stop();
-            if (null != updateTexBox)
+            if (null != updateTextBox)
             {
                 timer.Interval = 500; // set up the timer to 0.5 sec timeout
             }
@@ -869,7 +869,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
                 timer.Interval = 1; // set up the timer to 1 ms timeout
             }
             timer.Start();
-            if (updateTexBox ?? false)
+            if (updateTextBox ?? false)
             {
                 textBoxSearch.Text = searchString;
             }
@@ -882,8 +882,8 @@ namespace torneTec.EIF.GUI.TreeViewControl
         /// <returns>The cleaned string.</returns>
         private string CleanSearchString(string str)
         {
-            Regex reguEx = new Regex(@"[^\w\[\]\.\*]+", RegexOptions.Compiled);
-            string cleaned = reguEx.Replace(str, "");
+            Regex regex = new Regex(@"[^\w\[\]\.\*]+", RegexOptions.Compiled);
+            string cleaned = regex.Replace(str, "");
             return cleaned;
         }
 
@@ -967,18 +967,18 @@ namespace torneTec.EIF.GUI.TreeViewControl
                 columnSorter.OrderOfSort = SortOrder.Ascending;
             }
 
-            string SelectedItem = "";
+            string selectedItem = "";
 
             if (1 == dataGridViewSymbols.SelectedRows.Count)
             {
-                SelectedItem = (string)dataGridViewSymbols.SelectedRows[0].Cells[colSymbolName.Index].Value;
+                selectedItem = (string)dataGridViewSymbols.SelectedRows[0].Cells[colSymbolName.Index].Value;
             }
 
             myVirtualListCache.Sort(columnSorter);
 
-            if (!string.IsNullOrEmpty(SelectedItem))
+            if (!string.IsNullOrEmpty(selectedItem))
             {
-                int index = myVirtualListCache.FindIndex(0, o => o.SymbolName == SelectedItem);
+                int index = myVirtualListCache.FindIndex(0, o => o.SymbolName == selectedItem);
                 SelectAndEnsureVisible(index);
             }
 
