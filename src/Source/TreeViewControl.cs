@@ -486,7 +486,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
             return false;
         }
 
-        private bool ExtractDropOnInfo<T>(IDropOnDescription<T> dOD, T eN, out T parent, out T follower)
+        private bool ExtractDropOnInfo<T>(IDropOnDescription<T> dOD, T draggedValue, out T parent, out T follower)
         {
 
             T initialParent;
@@ -508,14 +508,14 @@ namespace torneTec.EIF.GUI.TreeViewControl
                 IAccessTransaction localTransaction = access.TransactionAspect.StartReadTransaction();
 
                 bool canMove = false;
-                if (datIsMoveable.GetValue((IObjectBase)(object)eN))
+                if (datIsMoveable.GetValue((IObjectBase)(object)draggedValue))
                 {
                     canMove = true;
                 }
                 else
                     // Was there a D+D on the group? 
                     if (string.IsNullOrEmpty(datEntityTypeName.GetValue((IObjectBase)(object)initialParent)) &&
-                        datEntityTypeName.GetValue((IObjectBase)(object)eN) == "torneTec_EIF_SWModule")
+                        datEntityTypeName.GetValue((IObjectBase)(object)draggedValue) == "torneTec_EIF_SWModule")
                 {
                     if (isVertical != Bool3.Unknown || !GetRealParentOfGroup(ref initialParent, ref alternativeParent, isVertical))
                     {
@@ -1243,49 +1243,49 @@ namespace torneTec.EIF.GUI.TreeViewControl
             return objectList;
         }
 
-        bool SelectExpandAndMakeVisible(torneTec.Common.TreeView.TreeView<IObjectBase> tv, IForest<object> tf, int level, int levelMax, List<IObjectBase> Objects, IEnumerable<object> Nodes)
+        bool SelectExpandAndMakeVisible(torneTec.Common.TreeView.TreeView<IObjectBase> tv, IForest<object> tf, int level, int levelMax, List<IObjectBase> objects, IEnumerable<object> nodes)
         {
             if (level >= levelMax)
             {
                 return false;
             }
 
-            IObjectBase obj = Objects[level];
+            IObjectBase obj = objects[level];
 
-            foreach (object no in Nodes)
+            foreach (object node in nodes)
             {
-                IObjectBase o1 = tv.RepresentedValue<object>(no);
-                if (datEntityTypeName.GetValue(o1) == null)
+                IObjectBase value = tv.RepresentedValue<object>(node);
+                if (datEntityTypeName.GetValue(value) == null)
                 {
                     // Group
-                    IObjectBase o2 = tv.RepresentedValue<object>(tf.Children(no).FirstOrDefault());
-                    if (datEntityTypeName.GetValue(o2) == "torneTec_EIF_SWModule")
+                    IObjectBase firstChildValue = tv.RepresentedValue<object>(tf.Children(node).FirstOrDefault());
+                    if (datEntityTypeName.GetValue(firstChildValue) == "torneTec_EIF_SWModule")
                     {
                         continue;
                     }
-                    return SelectExpandAndMakeVisible(tv, tf, level, levelMax, Objects, tf.Children(no));
+                    return SelectExpandAndMakeVisible(tv, tf, level, levelMax, objects, tf.Children(node));
                 }
                 
-                if (o1 == obj)
+                if (value == obj)
                 {
                     level++;
                     if (level < levelMax)
-                        return SelectExpandAndMakeVisible(tv, tf, level, levelMax, Objects, tf.Children(no));
-                    if (level == Objects.Count)
+                        return SelectExpandAndMakeVisible(tv, tf, level, levelMax, objects, tf.Children(node));
+                    if (level == objects.Count)
                     {
-                        tv.MakeNodeVisible<object>(no);
-                        tv.SetFocusedNode<object>(no);
+                        tv.MakeNodeVisible<object>(node);
+                        tv.SetFocusedNode<object>(node);
 
                         tv.SelectionChangeSet.BeginTransaction(false);
                         tv.SelectionChangeSet.Clear();
-                        tv.SelectionChangeSet.Add(tv.RepresentedValue<object>(no));
+                        tv.SelectionChangeSet.Add(tv.RepresentedValue<object>(node));
                         tv.SelectionChangeSet.EndTransaction();
                         return true;
                     }
                     return false;
                 }
             }
-            return SelectExpandAndMakeVisible(tv, tf, level + 1, levelMax, Objects, Nodes);
+            return SelectExpandAndMakeVisible(tv, tf, level + 1, levelMax, objects, nodes);
         }
 
 
