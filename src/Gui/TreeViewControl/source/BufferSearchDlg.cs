@@ -1365,10 +1365,10 @@ namespace torneTec.EIF.GUI.TreeViewControl
             /// <summary>
             /// The Cache List object.
             /// </summary>
-            public DataGridRowCellsValues(string name, SymbolStatusTypeEnum imgType)
+            public DataGridRowCellsValues(string name, SymbolStatusTypeEnum statusType)
             {
                 this.symbolName = name;
-                this.symbolStatusType = imgType;
+                this.symbolStatusType = statusType;
             }
 
             /// <summary>
