@@ -372,9 +372,9 @@ namespace torneTec.EIF.GUI.TreeViewControl
                     }
                     else
                     {
-                        DropOnDescription<T> dropOnDesc1 = new DropOnDescription<T>();
-                        dropOnDesc1.SetAddtionalValueProperty(AdditionalControlData.GetAdditionalDataAsProperty(sender as Control));
-                        dropOnDesc = dropOnDesc1;
+                        DropOnDescription<T> defaultDropOnDesc = new DropOnDescription<T>();
+                        defaultDropOnDesc.SetAddtionalValueProperty(AdditionalControlData.GetAdditionalDataAsProperty(sender as Control));
+                        dropOnDesc = defaultDropOnDesc;
                     }
 
                     if (dropOnDesc != null && canDropF(dropOnDesc, data))
@@ -677,9 +677,9 @@ namespace torneTec.EIF.GUI.TreeViewControl
                     }
                     else
                     {
-                        DropOnDescription<T> dropOnDesc1 = new DropOnDescription<T>();
-                        dropOnDesc1.SetAddtionalValueProperty(AdditionalControlData.GetAdditionalDataAsProperty(sender as Control));
-                        dropOnDesc = dropOnDesc1;
+                        DropOnDescription<T> defaultDropOnDesc = new DropOnDescription<T>();
+                        defaultDropOnDesc.SetAddtionalValueProperty(AdditionalControlData.GetAdditionalDataAsProperty(sender as Control));
+                        dropOnDesc = defaultDropOnDesc;
                     }
 
                     foreach (VoidFunctor<IDropOnDescription<T>, IReadSet<T>> drop in dropF)
