@@ -56,7 +56,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
         private delegate void GridViewUpdateTaskCallback();
         private delegate void UpdateGridViewCallback(bool noSubitem);
 
-        private MyDataGridView dataGridViewSymbols;
+        private DoubleBufferedDataGridView dataGridViewSymbols;
         private DataGridViewTextBoxColumn colSymbolName;
         private DataGridViewImageColumn colSymbolStatus;
         private ToolTip toolTips;
@@ -102,7 +102,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
 
             InitializeComponent();
             this.Icon = Resources.ApplIco;
-            dataGridViewSymbols = new MyDataGridView();
+            dataGridViewSymbols = new DoubleBufferedDataGridView();
             this.colSymbolName = new DataGridViewTextBoxColumn();
             this.colSymbolStatus = new DataGridViewImageColumn();
 
@@ -1206,13 +1206,13 @@ namespace torneTec.EIF.GUI.TreeViewControl
         /// <summary>
         /// This class extends from DataGridView to enable DoubleBuffered property.
         /// </summary>
-        internal class MyDataGridView : DataGridView
+        internal class DoubleBufferedDataGridView : DataGridView
         {
 
             /// <summary>
-            /// Initializes a new instance of the <see cref="MyDataGridView"/> class.
+            /// Initializes a new instance of the <see cref="DoubleBufferedDataGridView"/> class.
             /// </summary>
-            public MyDataGridView()
+            public DoubleBufferedDataGridView()
             {
                 this.DoubleBuffered = true;
             }
