@@ -1230,18 +1230,18 @@ namespace torneTec.EIF.GUI.TreeViewControl
             /// <summary>
             /// Initializes a new instance of the <see cref="DataGridViewColumnSorter"/> class.
             /// </summary>
-            /// <param name="ColumnIndex">The column to sort.</param>
-            /// <param name="CaseSensitive">The sort is case sensitive.</param>
-            public DataGridViewColumnSorter(int ColumnIndex, bool? CaseSensitive)
+            /// <param name="columnIndex">The column to sort.</param>
+            /// <param name="caseSensitive">The sort is case sensitive.</param>
+            public DataGridViewColumnSorter(int columnIndex, bool? caseSensitive)
             {
                 // Initialize the ColumnToSort.
-                ColumnToSort = ColumnIndex;
+                ColumnToSort = columnIndex;
 
                 // Initialize the OrderOfSort.
                 OrderOfSort = SortOrder.Ascending;
 
                 // Initialize the comparer object.
-                if (CaseSensitive ?? false)
+                if (caseSensitive ?? false)
                 {
                     ObjectCompare = new System.Collections.Comparer(System.Globalization.CultureInfo.CurrentCulture);
                 }
