@@ -614,15 +614,14 @@ namespace torneTec.EIF.GUI.TreeViewControl
         private void dataGridViewSymbols_KeyPress(object sender, KeyPressEventArgs e)
         {
             Regex regex = new Regex(@"[\w\[\]\.\*]+", RegexOptions.Compiled);
-            string tmp = "";
-            tmp = tmp + e.KeyChar; //cast to  string
-            if (regex.IsMatch(tmp))
+            string keyText = e.KeyChar.ToString();
+            if (regex.IsMatch(keyText))
             {
                 if (!searchCaseSensitive ?? true)
                 {
-                    tmp = tmp.ToUpper();
+                    keyText = keyText.ToUpper();
                 }
-                searchString += tmp;
+                searchString += keyText;
                 RestartTimer(true); // update searchString, trigger update timer
             }
             e.Handled = true; // if this is true this event will be the last processed event which catches a keystroke from the user, e.g. KeyDown is not called after this function anymore.
@@ -821,23 +820,22 @@ namespace torneTec.EIF.GUI.TreeViewControl
             else
             {
                 Regex regex = new Regex(@"[\w\[\]\.\*]+", RegexOptions.Compiled);
-                string tmp = "";
-                tmp = tmp + e.KeyChar; //cast to  string
-                if (!regex.IsMatch(tmp))
+                string keyText = e.KeyChar.ToString();
+                if (!regex.IsMatch(keyText))
                 {
-                    if (char.IsSymbol(tmp[0]))
+                    if (char.IsSymbol(keyText[0]))
                     {
                         e.Handled = true;
                     }
-                    if (char.IsPunctuation(tmp[0]))
+                    if (char.IsPunctuation(keyText[0]))
                     {
                         e.Handled = true;
                     }
-                    if (char.IsSeparator(tmp[0]))
+                    if (char.IsSeparator(keyText[0]))
                     {
                         e.Handled = true;
                     }
-                    if (char.IsNumber(tmp[0]))
+                    if (char.IsNumber(keyText[0]))
                     {
                         e.Handled = true;
                     }
@@ -846,7 +844,7 @@ namespace torneTec.EIF.GUI.TreeViewControl
                 {
                     if (!searchCaseSensitive ?? true)
                     {
-                        e.KeyChar = tmp.ToUpper()[0];
+                        e.KeyChar = keyText.ToUpper()[0];
                     }
                     RestartTimer(false);
                 }
